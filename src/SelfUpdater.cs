@@ -622,4 +622,26 @@ namespace ZenvaRen {
                 TrustAnchors.Keys, "0.3.3.3");
         }
     }
+
+    // The JavaScriptSerializer shapes of the signed descriptor and of state.json.
+    public sealed class UpdateDescriptor {
+        public string format { get; set; }
+        public string version { get; set; }
+        public UpdateFile[] files { get; set; }
+    }
+
+    public sealed class UpdateFile {
+        public string name { get; set; }
+        public string path { get; set; }
+        public string sha256 { get; set; }
+        public long bytes { get; set; }
+    }
+
+    public sealed class UpdateState {
+        public string pending { get; set; }
+        public string blocked { get; set; }
+        public string confirmed { get; set; }
+        public string previousVersion { get; set; }
+        public int attempts { get; set; }
+    }
 }

@@ -785,6 +785,17 @@ namespace ZenvaRen
         public DateTime Used;
     }
 
+    /// <summary>
+    /// A store of response copies under cache keys: MemoryContentStore in memory, VerifiedDiskStore
+    /// on disk.
+    /// </summary>
+    public interface ILocalContentSource
+    {
+        StoredResponse Find(string key);
+        void Offer(StoredResponse r);
+        void Remove(string key);
+    }
+
     // LRU by entry count and by bytes.
     public sealed class MemoryContentStore : ILocalContentSource
     {
