@@ -6,6 +6,6 @@ set -eu
 cd "$(dirname "$0")"
 dotnet build src -nologo -v q
 server=$(bash stubs/GameServer/up.sh ${STANDIN_ARGS:-})
-trap 'kill $server' EXIT
+trap 'kill $server 2>/dev/null' EXIT
 if [ -n "${DISPLAY:-}" ]; then mono src/bin/Debug/net48/ZenvaRen.exe "$@"
 else xvfb-run -a -s "-screen 0 1400x900x24" mono src/bin/Debug/net48/ZenvaRen.exe "$@"; fi

@@ -5,7 +5,7 @@ set -eu
 cd "$(dirname "$0")"
 dotnet build tests/ZenvaRen.Tests -nologo -v q
 server=$(bash stubs/GameServer/up.sh)
-trap 'kill $server' EXIT
+trap 'kill $server 2>/dev/null' EXIT
 runner=$(dotnet nuget locals global-packages -l | sed 's/^global-packages: //')xunit.runner.console/2.9.3/tools/net48/xunit.console.exe
 status=0
 XDG_DATA_HOME=$(mktemp -d) xvfb-run -a mono --debug "$runner" tests/ZenvaRen.Tests/bin/Debug/net48/ZenvaRen.Tests.dll | tee /tmp/zenvaren-tests.log || status=$?

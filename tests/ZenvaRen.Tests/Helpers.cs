@@ -1,6 +1,7 @@
 /*
  * What the tests share: a handler that answers from a function and keeps the requests, a signing
- * key the test run makes for itself, and small helpers for bodies, compression and temp folders.
+ * key the test run makes for itself, small helpers for bodies, compression and temp folders, and
+ * the one thread that runs Windows Forms for the whole run (Mono serves a single UI thread).
  */
 using System;
 using System.Collections.Generic;
@@ -12,6 +13,8 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
+using System.Windows.Forms;
+using Xunit;
 
 namespace ZenvaRen.Tests {
 sealed class Handler : HttpMessageHandler {
@@ -54,6 +57,37 @@ static class Make {
         string dir = Path.Combine(Path.GetTempPath(), "zenvaren-test-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+}
+
+static class Ui {
+    static Control host;
+
+    static Control Host() {
+        lock (typeof(Ui)) {
+            if (host != null) return host;
+            ManualResetEventSlim ready = new ManualResetEventSlim();
+            Control created = null;
+            Thread thread = new Thread(() => {
+                created = new Control();
+                created.CreateControl();
+                ready.Set();
+                Application.Run();
+            }) { IsBackground = true };
+            thread.SetApartmentState(ApartmentState.STA);
+            thread.Start();
+            ready.Wait();
+            return host = created;
+        }
+    }
+
+    /// <summary>
+    /// Runs start on the UI thread and waits until it calls the action it is given.
+    /// </summary>
+    public static void Run(Action<Action> start, int seconds) {
+        ManualResetEventSlim finished = new ManualResetEventSlim();
+        Host().BeginInvoke((Action)(() => start(finished.Set)));
+        Assert.True(finished.Wait(TimeSpan.FromSeconds(seconds)), "the UI work did not finish");
     }
 }
 }

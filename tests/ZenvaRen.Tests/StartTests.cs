@@ -41,8 +41,10 @@ public class StartTests {
         string title = null, counts = null;
         int cached = 0;
         bool locked = false;
-        Thread ui = new Thread(() => {
+        Ui.Run(done => {
             LauncherContext context = new LauncherContext(profile);
+            // The splash, shown as Application.Run shows the context's main form.
+            context.MainForm.Show();
             bool reloading = false;
             System.Windows.Forms.Timer poll = new System.Windows.Forms.Timer { Interval = 100 };
             poll.Tick += (_, __) => {
@@ -50,22 +52,19 @@ public class StartTests {
                 CoreWebView2 core = window == null ? null : window.Controls.OfType<WebView2>().First().CoreWebView2;
                 if (core == null || reloading || !core.DocumentTitle.Contains("launcher session")) return;
                 reloading = true;
+                poll.Dispose();
                 locked = File.Exists(Path.Combine(browserData, "EBWebView", "lockfile"));
                 core.WebResourceResponseReceived += (s, e) => { if (e.Response.Headers.Any(h => h.Key == "X-ZenvaRen-Resource-SHA256")) cached++; };
                 core.NavigationCompleted += (s, e) => {
                     title = core.DocumentTitle;
                     counts = window.Controls.OfType<Label>().First(l => l.Text.StartsWith("Challenge counters")).Text;
                     window.Close();
+                    done();
                 };
                 core.Navigate(ServerTarget.Production.World);
             };
             poll.Start();
-            Application.Run(context);
-        });
-        ui.IsBackground = true;
-        ui.SetApartmentState(ApartmentState.STA);
-        ui.Start();
-        Assert.True(ui.Join(TimeSpan.FromSeconds(90)), "the game window did not finish");
+        }, 90);
         Assert.True(locked);
         Assert.Contains("launcher session: yes", title);
         Assert.True(cached >= 1);
