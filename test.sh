@@ -1,7 +1,7 @@
 #!/usr/bin/env bash
 # Builds everything and runs the tests under Mono and Xvfb, with LocalApplicationData in a new temp
 # folder; the stand-in game server runs for the tests that need it and is stopped afterwards.
-set -eu
+set -euo pipefail
 cd "$(dirname "$0")"
 dotnet build tests/ZenvaRen.Tests -nologo -v q
 server=$(bash stubs/GameServer/up.sh)
