@@ -75,7 +75,8 @@ app.Run(async context => {
             return;
         }
         case "POST /__launcher/complete": {
-            var done = await request.ReadFromJsonAsync<Dictionary<string, string>>();
+            Dictionary<string, string> done = null;
+            try { done = await request.ReadFromJsonAsync<Dictionary<string, string>>(); } catch (Exception) { }
             // Each challenge is used once, and only by the key it was given.
             if (done == null || !done.TryGetValue("id", out string id) || id == null || !challenges.TryRemove(id, out var challenge)
                 || challenge.Origin != origin || !Verify(challenge.Key, "PW-LAUNCHER-v1\n" + origin + "\n" + id + "\n" + challenge.Nonce + "\n", done.GetValueOrDefault("signature"))) {
