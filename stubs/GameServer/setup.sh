@@ -17,6 +17,8 @@ if [ ! -f certs/server.pem ]; then
 fi
 cp certs/ca.pem /usr/local/share/ca-certificates/zenvaren-stand-in.crt
 update-ca-certificates >/dev/null
+# Mono keeps its own store; its update hook does not always pick up a replaced CA.
+if command -v cert-sync >/dev/null; then cert-sync --quiet /etc/ssl/certs/ca-certificates.crt; fi
 for name in game.example preview.example discord.com; do
   grep -Eq "^127\.0\.0\.1[[:space:]].*\b$name\b" /etc/hosts || echo "127.0.0.1 $name" >> /etc/hosts
 done
