@@ -94,7 +94,7 @@ namespace Microsoft.Web.WebView2.Core {
         internal CoreWebView2WebResourceResponseView() { }
         internal byte[] Body;
         public int StatusCode { get; internal set; }
-        public string ReasonPhrase { get; internal set; }
+        internal string ReasonPhrase;
         public CoreWebView2HttpResponseHeaders Headers { get; } = new CoreWebView2HttpResponseHeaders();
         public Task<Stream> GetContentAsync() { return Task.FromResult<Stream>(Body == null ? null : new MemoryStream(Body, false)); }
     }
@@ -142,8 +142,8 @@ namespace Microsoft.Web.WebView2.Core {
         internal CoreWebView2Cookie() { }
         public string Name { get; internal set; }
         public string Value { get; set; }
-        public string Domain { get; internal set; }
-        public string Path { get; internal set; }
+        internal string Domain;
+        internal string Path;
         public bool IsSecure { get; set; }
         public bool IsHttpOnly { get; set; }
     }
