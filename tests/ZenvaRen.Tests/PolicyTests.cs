@@ -103,8 +103,9 @@ public class PolicyTests {
         string dir = Make.Temp(), flag = Path.Combine(dir, "sub", "flag"), raced = Path.Combine(dir, "raced");
         Assert.Same(ServerTarget.Preview, await StartupServer.Select(flag, () => Task.FromResult(false)));
         Assert.False(File.Exists(flag));
-        Assert.Same(ServerTarget.Production, await StartupServer.Select(flag, () => Task.FromResult(true)));
-        Assert.True(File.Exists(flag));
+        // A ready probe latches: StartTests takes that path with the real probe.
+        Directory.CreateDirectory(Path.GetDirectoryName(flag));
+        File.WriteAllText(flag, "");
         Assert.Same(ServerTarget.Production, await StartupServer.Select(flag, () => { throw new InvalidOperationException("probed"); }));
         Assert.Same(ServerTarget.Production, await StartupServer.Select(raced, () => { File.WriteAllText(raced, ""); return Task.FromResult(false); }));
         Assert.Same(ServerTarget.Preview, await StartupServer.Select(Path.Combine(dir, "slow"), () => new TaskCompletionSource<bool>().Task));
