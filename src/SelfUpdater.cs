@@ -316,6 +316,8 @@ namespace ZenvaRen {
 
         string Journal { get { return Path.Combine(stateDir, "swapped-files.txt"); } }
 
+        string MutexName { get { return @"Local\ZenvaRenMMO-LauncherUpdate-" + ContentKeys.Sha256Hex(appDir.ToLowerInvariant()).Substring(0, 16); } }
+
         // `relaunch` starts the (new or restored) launcher and must not wait on it;
         // returning true means this process should exit now. Holds a per-install
         // mutex so two launches cannot both manage the swap.
@@ -326,7 +328,7 @@ namespace ZenvaRen {
             // The name uses the first 16 characters of ContentKeys.Sha256Hex over the lowercased
             // install path, so launches of one folder exclude each other while other folders do
             // not; Local scopes it to the session.
-            using (var mutex = new Mutex(false, @"Local\ZenvaRenMMO-LauncherUpdate-" + ContentKeys.Sha256Hex(appDir.ToLowerInvariant()).Substring(0, 16))) {
+            using (var mutex = new Mutex(false, MutexName)) {
                 bool acquired;
                 // WaitOne(0) never blocks; an abandoned mutex means the previous holder ended
                 // without releasing it, and this call still owns it.
@@ -578,9 +580,12 @@ namespace ZenvaRen {
         }
 
         // Marks the pending version confirmed and clears the recovery journal once
-        // the relaunched launcher is healthy. Idempotent.
+        // the relaunched launcher is healthy. Idempotent. Waits for the update mutex, so a second
+        // launch's Startup cannot write state.json over the confirmation.
         public void ConfirmHealthy() {
             if (!Armed || !Directory.Exists(stateDir)) return;
+            var mutex = new Mutex(false, MutexName);
+            try { mutex.WaitOne(); } catch (AbandonedMutexException) { }
             try {
                 var st = ReadState();
                 // Only the version the swap installed can confirm it; an older launcher running
@@ -594,7 +599,7 @@ namespace ZenvaRen {
                 WriteState(st);
                 TryDelete(Journal);
                 LastOutcome = "confirmed";
-            } catch (Exception) { }
+            } catch (Exception) { } finally { mutex.ReleaseMutex(); mutex.Dispose(); }
         }
 
         /// <summary>

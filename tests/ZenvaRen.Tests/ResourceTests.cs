@@ -143,6 +143,7 @@ public class ResourceTests {
     /// <summary>
     /// With Delta, a changed manifest arrives as a patch of the stored one, and a changed file as
     /// a patch of its earlier version; a patch that does not apply falls back to the full file.
+    /// Without ManualDecode no patch is asked for.
     /// </summary>
     [Fact]
     public async Task DeltaManifestAndFilesAreAppliedWithAFallback() {
@@ -173,6 +174,12 @@ public class ResourceTests {
         Assert.Equal(otherNew, File.ReadAllBytes(await cache.EnsureAsync(cache.Match("GET", Origin + "/assets/b.js"))));
         Assert.Equal(2, cache.DeltaApplied);
         Assert.Equal(1, cache.DeltaFallbacks);
+        changed = false;
+        ResourceCache plain = new ResourceCache(Origin, Make.Temp(), handler, new ResourceCacheOptions { Delta = true });
+        await plain.CheckAsync();
+        changed = true;
+        Assert.True(await plain.CheckAsync());
+        Assert.Equal(ContentKeys.Sha256Hex(New), plain.Match("GET", Origin + "/assets/a.js").sha256);
     }
 
     [Fact]
