@@ -136,7 +136,7 @@ public sealed class ResourceCache : IDisposable {
  /// ManualDecode path applies patches. An InvalidDataException counts a fallback and the manifest
  /// is fetched in full, and a second decode failure becomes an IOException.
  /// </summary>
- public async Task<bool> CheckAsync(){ if(options==null) return await CheckCore(false); if(!options.Delta || !options.ManualDecode) return await CheckCore(false); try{return await CheckCore(true);}catch(InvalidDataException){lock(gate)DeltaFallbacks++;} try{return await CheckCore(false);}catch(InvalidDataException e){throw new IOException("Resource manifest could not be decoded",e);} }
+ public async Task<bool> CheckAsync(){ if(options==null) return await CheckCore(false); if(!options.Delta || !ManualDecode) return await CheckCore(false); try{return await CheckCore(true);}catch(InvalidDataException){lock(gate)DeltaFallbacks++;} try{return await CheckCore(false);}catch(InvalidDataException e){throw new IOException("Resource manifest could not be decoded",e);} }
  /// <summary>
  /// The 20-second deadline covers the request and the reading of the body.
  /// </summary>
