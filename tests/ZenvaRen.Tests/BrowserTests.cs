@@ -51,7 +51,7 @@ public class BrowserTests {
     }
 
     /// <summary>
-    /// J10 and J11: the second load is answered from the stores, a changed file is dropped and
+    /// The second load is answered from the stores, a changed file is dropped and
     /// three hash mismatches trip the verified store; the requests are metered into a report.
     /// </summary>
     [Fact]

@@ -99,7 +99,7 @@ public class ConfigTests {
     }
 
     /// <summary>
-    /// J6: a signed config is fetched with the launcher token, then kept on a 304 and on passing
+    /// A signed config is fetched with the launcher token, then kept on a 304 and on passing
     /// failures, but not on invalid data.
     /// </summary>
     [Fact]

@@ -119,7 +119,7 @@ public class PolicyTests {
     }
 
     /// <summary>
-    /// J3: a leaked private profile in TEMP is swept in the background, unless PW_LAUNCHER_KEEP_TEMP is 1.
+    /// A leaked private profile in TEMP is swept in the background, unless PW_LAUNCHER_KEEP_TEMP is 1.
     /// </summary>
     [Fact]
     public void LeakedProfilesAreSweptUnlessKept() {

@@ -79,7 +79,7 @@ public class ResourceTests {
     }
 
     /// <summary>
-    /// J9: the manifest is checked, page addresses are matched to its entries and each file is
+    /// The manifest is checked, page addresses are matched to its entries and each file is
     /// downloaded once and verified.
     /// </summary>
     [Fact]

@@ -48,7 +48,7 @@ public class UpdaterTests {
     }
 
     /// <summary>
-    /// J12: a signed update is staged, swapped in at the next start, counted once by the new
+    /// A signed update is staged, swapped in at the next start, counted once by the new
     /// launcher and confirmed.
     /// </summary>
     [Fact]
