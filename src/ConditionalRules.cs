@@ -230,7 +230,7 @@ namespace ZenvaRen
         public long WireBytes;
         public string Fallback;
 
-        public static ProxyResult Step(string why)
+        public static ProxyResult Fail(string why)
         {
             return new ProxyResult { Outcome = "fallback", Fallback = why };
         }
@@ -282,8 +282,8 @@ namespace ZenvaRen
                     sent = await client.SendAsync(req,
                         HttpCompletionOption.ResponseHeadersRead, token).ConfigureAwait(false);
                 }
-                catch (HttpRequestException) { return ProxyResult.Step("network"); }
-                catch (TaskCanceledException) { return ProxyResult.Step("timeout"); }
+                catch (HttpRequestException) { return ProxyResult.Fail("network"); }
+                catch (TaskCanceledException) { return ProxyResult.Fail("timeout"); }
                 using (HttpResponseMessage resp = sent)
                 {
                     HeaderList headers = new HeaderList();
@@ -295,22 +295,22 @@ namespace ZenvaRen
                     // The Set-Cookie check runs before the status checks, so no reply that sets a
                     // cookie is ever returned as "200" or "304".
                     int code = (int)resp.StatusCode;
-                    if (headers.Has("Set-Cookie") || headers.Has("Set-Cookie2")) return ProxyResult.Step("set-cookie");
+                    if (headers.Has("Set-Cookie") || headers.Has("Set-Cookie2")) return ProxyResult.Fail("set-cookie");
                     if (code == 304) return new ProxyResult { Outcome = "304", Status = 304, Headers = headers };
-                    if (code != 200) return ProxyResult.Step("status-" + code);
+                    if (code != 200) return ProxyResult.Fail("status-" + code);
                     DecodedBody body;
                     try
                     {
                         body = await WireDecoding.ReadAllAsync(resp, maxBody, token).ConfigureAwait(false);
                     }
-                    catch (InvalidDataException) { return ProxyResult.Step("decode"); }
-                    catch (IOException) { return ProxyResult.Step("network"); }
-                    catch (TaskCanceledException) { return ProxyResult.Step("timeout"); }
-                    catch (OperationCanceledException) { return ProxyResult.Step("timeout"); }
+                    catch (InvalidDataException) { return ProxyResult.Fail("decode"); }
+                    catch (IOException) { return ProxyResult.Fail("network"); }
+                    catch (TaskCanceledException) { return ProxyResult.Fail("timeout"); }
+                    catch (OperationCanceledException) { return ProxyResult.Fail("timeout"); }
                     long? expected = resp.Content.Headers.ContentLength;
                     // Catches short bodies: a declared Content-Length of 5000 with 4800 bytes
                     // received gives "truncated".
-                    if (expected != null && expected.Value != body.WireBytes) return ProxyResult.Step("truncated");
+                    if (expected != null && expected.Value != body.WireBytes) return ProxyResult.Fail("truncated");
                     return new ProxyResult { Outcome = "200", Status = 200, Headers = headers,
                         Body = body.Body, WireBytes = body.WireBytes };
                 }

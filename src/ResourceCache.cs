@@ -168,12 +168,12 @@ public sealed class ResourceCache : IDisposable {
    // Needs schema 1, at most 60000 resources and a revision of 64 lowercase hex digits;
    // RecursionLimit bounds how deeply the JSON can nest.
    var serializer=new JavaScriptSerializer{MaxJsonLength=MaxManifest,RecursionLimit=12}; var m=serializer.Deserialize<ResourceManifest>(System.Text.Encoding.UTF8.GetString(body)); if(m==null || m.schema!=1 || m.resources==null || m.resources.Length>60000 || !Regex.IsMatch(m.revision??"",@"\A[a-f0-9]{64}\z")) throw new IOException("Invalid resource manifest");
-   var repaired=new Dictionary<string,ResourceEntry>(StringComparer.Ordinal); long total=0;
+   var table=new Dictionary<string,ResourceEntry>(StringComparer.Ordinal); long total=0;
    // One bad entry rejects the whole manifest, so the table is never partly updated, and checked
    // makes an overflowing total throw. A null queries array means one variant, "". Each query must
    // already be in ParseQuery's canonical form and carry no version key. For example,
    // "tex=512&orig=1" fails because its canonical form is "orig=1&tex=512".
-   foreach(var e in m.resources){ if(e==null || !Allowed(e.path) || !Regex.IsMatch(e.sha256??"",@"\A[a-f0-9]{64}\z") || e.bytes<=0 || e.bytes>MaxFile || !Regex.IsMatch(e.contentType??"",@"\A[a-z0-9.+-]+/[a-z0-9.+-]+\z") || (e.version!=null && !Regex.IsMatch(e.version,@"\A[A-Za-z0-9_.-]{1,128}\z"))) throw new IOException("Invalid resource entry"); total=checked(total+e.bytes); if(total>MaxTotal) throw new IOException("Resource limit exceeded"); string[] qs=e.queries??new[]{""}; if(qs.Length==0 || qs.Length>16) throw new IOException("Invalid resource variants"); foreach(string q in qs){ if(q=="delivery=png" && !Regex.IsMatch(e.path,@"\A/api/world/town-assets/[A-Za-z0-9_.-]+\.png\z")) throw new IOException("Invalid PNG delivery resource"); string sem,ver; if(!ParseQuery(q,out sem,out ver) || sem!=q || ver!=null || repaired.ContainsKey(e.path+"?"+q)) throw new IOException("Invalid resource variant"); repaired.Add(e.path+"?"+q,e); }}
+   foreach(var e in m.resources){ if(e==null || !Allowed(e.path) || !Regex.IsMatch(e.sha256??"",@"\A[a-f0-9]{64}\z") || e.bytes<=0 || e.bytes>MaxFile || !Regex.IsMatch(e.contentType??"",@"\A[a-z0-9.+-]+/[a-z0-9.+-]+\z") || (e.version!=null && !Regex.IsMatch(e.version,@"\A[A-Za-z0-9_.-]{1,128}\z"))) throw new IOException("Invalid resource entry"); total=checked(total+e.bytes); if(total>MaxTotal) throw new IOException("Resource limit exceeded"); string[] qs=e.queries??new[]{""}; if(qs.Length==0 || qs.Length>16) throw new IOException("Invalid resource variants"); foreach(string q in qs){ if(q=="delivery=png" && !Regex.IsMatch(e.path,@"\A/api/world/town-assets/[A-Za-z0-9_.-]+\.png\z")) throw new IOException("Invalid PNG delivery resource"); string sem,ver; if(!ParseQuery(q,out sem,out ver) || sem!=q || ver!=null || table.ContainsKey(e.path+"?"+q)) throw new IOException("Invalid resource variant"); table.Add(e.path+"?"+q,e); }}
    // Writes to a temporary file, then replaces or moves it, so a crash never leaves half a
    // manifest; the finally removes the temporary file if it is still there.
    if(!ManifestUnchanged){ string part=Path.Combine(root,Guid.NewGuid().ToString("N")+".partial"); try{File.WriteAllBytes(part,body); if(File.Exists(file))File.Replace(part,file,null); else File.Move(part,file);}finally{if(File.Exists(part))File.Delete(part);} }
@@ -195,7 +195,7 @@ public sealed class ResourceCache : IDisposable {
    }
    // entries and Revision change under one lock, so Match sees either the whole old table or the
    // whole new one.
-   lock(gate){ if(oldHashes!=null){previous.Clear();foreach(KeyValuePair<string,string> item in oldHashes) previous[item.Key]=item.Value;} entries.Clear(); foreach(var kv in repaired) entries.Add(kv.Key,kv.Value); Revision=m.revision; } return true; } }
+   lock(gate){ if(oldHashes!=null){previous.Clear();foreach(KeyValuePair<string,string> item in oldHashes) previous[item.Key]=item.Value;} entries.Clear(); foreach(var kv in table) entries.Add(kv.Key,kv.Value); Revision=m.revision; } return true; } }
  }
  /// <summary>
  /// Throws before memory grows past max; the stream is disposed in finally.

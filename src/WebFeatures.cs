@@ -180,10 +180,10 @@ internal sealed class WebFeatures : IDisposable {
             string url = e.Request.Uri;
             lock (learnedUrls) if (!learnedUrls.Contains(url)) return;
             var request = Headers(e.Request.Headers);
-            string scope;
-            // The scope out value is discarded here; Handle works it out again from the cookies.
-            bool r = Revalidating && ConditionalRules.Eligible(origin, e.Request.Method, url, request, Config.RevalidateAllow, Config.RevalidateDeny, out scope);
-            bool v = Verifying && ConditionalRules.Eligible(origin, e.Request.Method, url, request, Config.VerifiedAllow, Config.VerifiedDeny, out scope);
+            string path;
+            // The path out value is discarded here; Handle works out the scope from the cookies.
+            bool r = Revalidating && ConditionalRules.Eligible(origin, e.Request.Method, url, request, Config.RevalidateAllow, Config.RevalidateDeny, out path);
+            bool v = Verifying && ConditionalRules.Eligible(origin, e.Request.Method, url, request, Config.VerifiedAllow, Config.VerifiedDeny, out path);
             if (!r && !v) return;
             // Handle is async void and returns at its first await; its finally block always
             // completes this deferral.
@@ -324,26 +324,26 @@ internal sealed class WebFeatures : IDisposable {
             string method = e.Request.Method;
             var response = Headers(e.Response.Headers);
             int status = e.Response.StatusCode;
-            string launcherCase = response.Get("X-ZenvaRen-Launcher-Cache");
+            string launcherCache = response.Get("X-ZenvaRen-Launcher-Cache");
             if (Config.Meter) {
                 long bytes = -1;
                 string contentLength = response.Get("Content-Length");
                 long parsed;
                 if (contentLength != null && long.TryParse(contentLength, out parsed)) bytes = parsed;
-                // Classifies the source as the launcher case header, a resource-cache hash header,
+                // Classifies the source as the launcher cache header, a resource-cache hash header,
                 // or otherwise the network.
-                string via = launcherCase != null ? ("launcher-" + launcherCase) : (response.Has("X-ZenvaRen-Resource-SHA256") ? "launcher-resource-cache" : "network");
+                string via = launcherCache != null ? ("launcher-" + launcherCache) : (response.Has("X-ZenvaRen-Resource-SHA256") ? "launcher-resource-cache" : "network");
                 Meter.Record(method, TrafficMeter.Normalize(url, origin), via, status, bytes);
             }
-            // Responses carrying the launcher case header are metered but never learned.
-            if (launcherCase != null || (!Revalidating && !Verifying)) return;
+            // Responses carrying the launcher cache header are metered but never learned.
+            if (launcherCache != null || (!Revalidating && !Verifying)) return;
             var request = Headers(e.Request.Headers);
-            string reason;
-            bool r = Revalidating && ConditionalRules.Eligible(origin, method, url, request, Config.RevalidateAllow, Config.RevalidateDeny, out reason);
-            bool v = Verifying && ConditionalRules.Eligible(origin, method, url, request, Config.VerifiedAllow, Config.VerifiedDeny, out reason);
+            string ignored;
+            bool r = Revalidating && ConditionalRules.Eligible(origin, method, url, request, Config.RevalidateAllow, Config.RevalidateDeny, out ignored);
+            bool v = Verifying && ConditionalRules.Eligible(origin, method, url, request, Config.VerifiedAllow, Config.VerifiedDeny, out ignored);
             if (!r && !v) return;
             // The hash returned here is ignored; Learn recomputes the kind and hash.
-            string kind = ConditionalRules.LearnKind(status, response, out reason);
+            string kind = ConditionalRules.LearnKind(status, response, out ignored);
             if (kind == null || (kind == "verified" && !v) || (kind == "revalidate" && !r)) return;
             int maxBody = kind == "verified" ? Config.VerifiedMaxBody : Config.RevalidateMaxBody;
             string contentLengthHeader = response.Get("Content-Length");
