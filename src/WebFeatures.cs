@@ -128,8 +128,7 @@ internal sealed class WebFeatures : IDisposable {
         if (stored.Kind == "verified") {
             var store = disk;
             if (store != null) {
-                string key = stored.Key;
-                Task.Run(() => { try { store.Remove(key); } catch (Exception) { } });
+                Task.Run(() => { try { store.Remove(stored.Key); } catch (Exception) { } });
             }
         } else if (memory != null) {
             memory.Remove(stored.Key);
