@@ -39,10 +39,10 @@ namespace ZenvaRen {
    if(local.SafeMode){etag=null;Current=LauncherConfig.Fallback;LastOutcome="local-safe-mode";return Current;}
    try{
     using(var cancel=new CancellationTokenSource(TimeSpan.FromSeconds(initial?6:15)))
-    using(var request=new HttpRequestMessage(HttpMethod.Get,origin+"/.well-known/zenvaren-launcher-config-v1.json")){
+    using(var request=new HttpRequestMessage(HttpMethod.Get,origin+LauncherInfo.ConfigPath)){
      request.Headers.TryAddWithoutValidation("Accept","application/json");
      request.Headers.TryAddWithoutValidation("Accept-Encoding","gzip");
-     request.Headers.TryAddWithoutValidation("X-ZenvaRen-Launcher-Version","0.3.3.3");
+     request.Headers.TryAddWithoutValidation("X-ZenvaRen-Launcher-Version",LauncherInfo.Version);
      request.Headers.TryAddWithoutValidation("X-ZenvaRen-Launcher-Capabilities",LauncherInfo.CapabilityHeader());
      // A 304 counts only if a tag was sent. Without one it reaches the status-not-200 branch and
      // yields the fallback.
@@ -58,10 +58,10 @@ namespace ZenvaRen {
       if(status!=200)return Set(LauncherConfig.Fallback,null,"status-"+status);
       MediaTypeHeaderValue type=response.Content.Headers.ContentType;
       if(type==null||type.MediaType!="application/json")return Set(LauncherConfig.Fallback,null,"content-type");
-      DecodedBody body=await WireDecoding.ReadAllAsync(response,65536,cancel.Token).ConfigureAwait(false);
+      DecodedBody body=await WireDecoding.ReadAllAsync(response,LauncherInfo.MaxConfigBytes,cancel.Token).ConfigureAwait(false);
       WireBytes+=body.WireBytes;
       // Only the first signature value is checked. A missing header passes null.
-      if(trusted.Length!=0){string signature=null;IEnumerable<string> values;if(response.Headers.TryGetValues("X-ZenvaRen-Signature",out values))foreach(string value in values){signature=value;break;}if(!TrustAnchors.VerifyBase64(body.Body,signature,trusted))return Set(LauncherConfig.Fallback,null,"signature");}
+      if(trusted.Length!=0){string signature=null;IEnumerable<string> values;if(response.Headers.TryGetValues(TrustAnchors.SignatureHeader,out values))foreach(string value in values){signature=value;break;}if(!TrustAnchors.VerifyBase64(body.Body,signature,trusted))return Set(LauncherConfig.Fallback,null,"signature");}
       LauncherConfig config=LauncherConfig.Parse(body.Body,local);
       string tag=response.Headers.ETag!=null?response.Headers.ETag.ToString():null;
       // Over-long tags are dropped rather than echoed back later.

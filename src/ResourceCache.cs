@@ -148,7 +148,7 @@ public sealed class ResourceCache : IDisposable {
   // The ETag sent is the quoted SHA-256 of the stored bytes, so a 304 means the server holds
   // identical content.
   if(retained!=null)request.Headers.TryAddWithoutValidation("If-None-Match","\""+Hash(retained)+"\"");
-  if(retained!=null && allowDelta)request.Headers.TryAddWithoutValidation("X-ZenvaRen-Delta-Accept","delta-v1");
+  if(retained!=null && allowDelta)request.Headers.TryAddWithoutValidation(DeltaPatch.AcceptHeader,DeltaPatch.Format);
   using(var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,deadline.Token)){
    var body=new byte[0];
    // A 404 empties the table so Match finds nothing; stored files are left on disk.
@@ -266,8 +266,8 @@ public sealed class ResourceCache : IDisposable {
   {
    if(baseSha!=null)
    {
-    request.Headers.TryAddWithoutValidation("X-ZenvaRen-Delta-Accept","delta-v1");
-    request.Headers.TryAddWithoutValidation("X-ZenvaRen-Delta-Have",baseSha);
+    request.Headers.TryAddWithoutValidation(DeltaPatch.AcceptHeader,DeltaPatch.Format);
+    request.Headers.TryAddWithoutValidation(DeltaPatch.HaveHeader,baseSha);
    }
    using(var deadline=new CancellationTokenSource(TimeSpan.FromMinutes(3)))
    using(var response=await client.SendAsync(request,HttpCompletionOption.ResponseHeadersRead,deadline.Token))

@@ -244,9 +244,9 @@ namespace ZenvaRen {
             using (var client = new HttpClient(handler, false)) {
                 client.Timeout = TimeSpan.FromMinutes(5);  // whole exchange
                 if (launcherToken != null) client.DefaultRequestHeaders.TryAddWithoutValidation("X-ZenvaRen-Launcher", launcherToken);
-                // The version header is a fixed literal, the same string ForThisInstall passes as
-                // currentVersion.
-                client.DefaultRequestHeaders.TryAddWithoutValidation("X-ZenvaRen-Launcher-Version", "0.3.3.3");
+                // The version header is LauncherInfo.Version, the same string ForThisInstall passes
+                // as currentVersion.
+                client.DefaultRequestHeaders.TryAddWithoutValidation("X-ZenvaRen-Launcher-Version", LauncherInfo.Version);
 
                 byte[] body;
                 string sig = null;
@@ -257,7 +257,7 @@ namespace ZenvaRen {
                     IEnumerable<string> vals;
                     // Only the first signature header value is used; a missing header leaves sig
                     // null and Verify decides.
-                    if (resp.Headers.TryGetValues("X-ZenvaRen-Signature", out vals)) sig = vals.FirstOrDefault();
+                    if (resp.Headers.TryGetValues(TrustAnchors.SignatureHeader, out vals)) sig = vals.FirstOrDefault();
                     body = (await WireDecoding.ReadAllAsync(resp, 64 * 1024, token).ConfigureAwait(false)).Body;
                 }
                 var d = Verify(body, sig);
@@ -618,13 +618,13 @@ namespace ZenvaRen {
 
         /// <summary>
         /// The process base directory is the install folder and a per-user local app-data folder
-        /// holds state, with the built-in trust anchors and a fixed version string.
+        /// holds state, with the built-in trust anchors and LauncherInfo.Version.
         /// </summary>
         public static SelfUpdater ForThisInstall() {
             return new SelfUpdater(AppDomain.CurrentDomain.BaseDirectory,
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData),
                              "ZenvaRenMMO", "LauncherUpdate"),
-                TrustAnchors.Keys, "0.3.3.3");
+                TrustAnchors.Keys, LauncherInfo.Version);
         }
     }
 

@@ -323,7 +323,7 @@ internal sealed class WebFeatures : IDisposable {
             string method = e.Request.Method;
             var response = Headers(e.Response.Headers);
             int status = e.Response.StatusCode;
-            string launcherCache = response.Get("X-ZenvaRen-Launcher-Cache");
+            string launcherCache = response.Get(ConditionalRules.MarkerHeader);
             if (Config.Meter) {
                 long bytes = -1;
                 string contentLength = response.Get("Content-Length");

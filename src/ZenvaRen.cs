@@ -328,7 +328,7 @@ namespace ZenvaRen {
                 bySource = rows.Values.GroupBy(r => r.source).ToDictionary(g => g.Key, g => (object)new Dictionary<string, object> {
                     { "requests", g.Sum(r => r.requests) }, { "bytes", g.Sum(r => r.bytes) } });
                 return new Dictionary<string, object> {
-                    { "format", "zenvaren-network-report-v1" }, { "launcherVersion", "0.3.3.3" },
+                    { "format", "zenvaren-network-report-v1" }, { "launcherVersion", LauncherInfo.Version },
                     { "startedUtc", started.ToString("o") }, { "writtenUtc", DateTime.UtcNow.ToString("o") },
                     { "note", "Local only, never uploaded. Browser rows use Content-Length (decoded size when the server compressed); launcher rows are wire bytes." },
                     { "bySource", bySource }, { "launcher", launcher ?? new Dictionary<string, object>() },
